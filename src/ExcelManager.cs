@@ -1096,7 +1096,7 @@ namespace ExcelImportExport
                 Log.Info("Created table with matching columns...");
 
                 // Create our external form to run the grid on...
-                DisplayForm df = new DisplayForm();
+                FakeForm df = new FakeForm();
                 df.Opacity = 0;
                 df.ShowInTaskbar = false;
                 df.Show();
