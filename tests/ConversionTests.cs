@@ -147,6 +147,7 @@ namespace ExcelImportExport.Tests
 		{
 			IWorkbook book = name.EndsWith( ".xls" ) ? (IWorkbook) new HSSFWorkbook() : new XSSFWorkbook();
 			ISheet sheet = book.CreateSheet( "Show" );
+			book.CreateSheet( "Notes" ); // an empty sheet after the first, as workbooks often have
 			for ( int r = 0; r < rows.Length; r++ )
 				for ( int c = 0; c < rows[ r ].Length; c++ )
 				{
