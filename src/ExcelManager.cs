@@ -365,6 +365,7 @@ namespace ExcelImportExport
                                     catch (Exception)
                                     {
                                         unknownColumns[stringColNames[i]] = colVal;
+                                        comString += "0";
                                     }
                                     break;
                                 }
@@ -774,6 +775,7 @@ namespace ExcelImportExport
                                     catch (Exception eOuter)
                                     {
                                         unknownColumns[stringColNames[i]] = eOuter.ToString();
+                                        comString += "0";
                                     }
                                     break;
                                 }
@@ -1155,7 +1157,8 @@ namespace ExcelImportExport
                             && !lastName.Equals("<<NOMATCH>>")
                             && !string.IsNullOrEmpty(lastColor))
                         {
-                            int camQty = int.Parse(lastCamera);
+                            int camQty = 0;
+                            int.TryParse(lastCamera, out camQty);
                             int pct = 0;
                             if (camQty > 0)
                             {

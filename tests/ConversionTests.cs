@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using log4net;
 using Mono.Data.Sqlite;
 using NPOI.HSSF.UserModel;
@@ -41,15 +42,15 @@ namespace ExcelImportExport.Tests
 		}
 
 		[Fact]
-		public void ExcelToScriptKeepsPftWithAnMsColumnAndStopsAtANonNumber()
+		public void ExcelToScriptKeepsPftWithAnMsColumnAndZeroesANonNumber()
 		{
 			string xlsx = MakeWorkbook( "show.xls", new object[] { "CUE", "MS", "PFT" },
 				new object[] { 1, 1500, 3 }, new object[] { "two", 2500, 4 }, new object[] { 3, 3500, 5 } );
 			string scx = Path.Combine( dir, "show.scx" );
 
-			manager.ConvertExcelToScript( xlsx, scx );
+			ClosingMessageBoxes( () => manager.ConvertExcelToScript( xlsx, scx ) );
 
-			Assert.Equal( new[] { "1|1500|3" }, Query( scx, "SELECT CUE, MS, PFT FROM EVENTS" ) );
+			Assert.Equal( new[] { "1|1500|3", "0|2500|4", "3|3500|5" }, Query( scx, "SELECT CUE, MS, PFT FROM EVENTS" ) );
 		}
 
 		[Fact]
@@ -79,12 +80,12 @@ namespace ExcelImportExport.Tests
 		public void ExcelToEffects()
 		{
 			string xls = MakeWorkbook( "effects.xls", new object[] { "TYPE", "CAL", "Effect Description" },
-				new object[] { new string( 'T', 40 ), 75, "Red peony" }, new object[] { "Comet", 50, null } );
+				new object[] { new string( 'T', 40 ), 75, "Red peony" }, new object[] { "Comet", 50, null }, new object[] { "Mine", "n/a", null } );
 			string efx = Path.Combine( dir, "effects.efx" );
 
-			manager.ConvertExcelToEffects( xls, efx );
+			ClosingMessageBoxes( () => manager.ConvertExcelToEffects( xls, efx ) );
 
-			Assert.Equal( new[] { "0|75|" + new string( 'T', 35 ) + "|Red peony", "1|50|Comet|" },
+			Assert.Equal( new[] { "0|75|" + new string( 'T', 35 ) + "|Red peony", "1|50|Comet|", "2|0|Mine|" },
 				Query( efx, "SELECT EFFECTID, CAL, TYPE, [Effect Description] FROM EFFECTS ORDER BY EFFECTID" ) );
 		}
 
@@ -106,7 +107,8 @@ namespace ExcelImportExport.Tests
 			string scx = MakeDatabase( "show.scx",
 				"CREATE TABLE EVENTS (CUE smallint, MS bigint, POS varchar(10), QTY smallint, CUSTOM1 varchar(128), CUSTOM2 varchar(128), CUSTOM3 varchar(128), CUSTOM4 varchar(128), CAMERA varchar(255))",
 				"INSERT INTO EVENTS VALUES (1, 1500, 'A', 2, 'x', 'Rack1', '', 'Red', '4'), (2, 61000, 'A', 1, 'x', 'Rack1', '', 'Red', '4')," +
-				" (3, 3723004, 'B', 1, 'x', '', '', '', '0'), (4, 0, 'C', 1, 'x', '<<NOMATCH>>', '', '', '0'), (5, 0, 'D', 1, 'x', 'Rack2', '', '', '0')" );
+				" (3, 3723004, 'B', 1, 'x', '', '', '', '0'), (4, 0, 'C', 1, 'x', '<<NOMATCH>>', '', '', '0')," +
+				" (5, 0, 'E', 1, 'x', 'Rack3', '', 'Blue', ''), (6, 0, 'D', 1, 'x', 'Rack2', '', '', '0')" );
 			string xlsx = Path.Combine( dir, "loadout.xlsx" );
 
 			manager.WriteRackLoadout( scx, xlsx, "", "ORDER BY CUE" );
@@ -124,9 +126,12 @@ namespace ExcelImportExport.Tests
 				"4|00:00:00.000|C|1|<<NOMATCH>>|||0",
 				"||C|1|<<NOMATCH>>|Total Qty||",
 				"|||||||",
-				"5|00:00:00.000|D|1|Rack2|||0",
+				"5|00:00:00.000|E|1|Rack3||Blue|",
+				"||E|1|Rack3|Total Qty (0%)|Blue|",
+				"|||||||",
+				"6|00:00:00.000|D|1|Rack2|||0",
 				"||D|1|Rack2|Total Qty||" }, rows.Select( r => r.Text ) );
-			Assert.Equal( new[] { "", "", "", "E0FFFF", "", "D3D3D3", "D3D3D3", "", "FFB6C1", "E0FFFF", "", "F5DEB3", "E0FFFF" },
+			Assert.Equal( new[] { "", "", "", "E0FFFF", "", "D3D3D3", "D3D3D3", "", "FFB6C1", "E0FFFF", "", "", "E0FFFF", "", "F5DEB3", "E0FFFF" },
 				rows.Select( r => r.Fill( 0 ) ) );
 			Assert.Equal( "BFFF00", rows[ 3 ].Fill( 5 ) );
 		}
@@ -140,6 +145,17 @@ namespace ExcelImportExport.Tests
 			{
 				ICellStyle style = Cells.GetCell( col ).CellStyle;
 				return style.FillPattern == FillPattern.SolidForeground ? BitConverter.ToString( style.FillForegroundColorColor.RGB ).Replace( "-", "" ) : "";
+			}
+		}
+
+		// answers the message boxes that a job shows, as its user would
+		private static void ClosingMessageBoxes( Action job )
+		{
+			using ( Timer timer = new Timer { Interval = 200 } )
+			{
+				timer.Tick += ( sender, e ) => Application.OpenForms.Cast<Form>().Where( f => f.Modal ).ToList().ForEach( f => f.Close() );
+				timer.Start();
+				job();
 			}
 		}
 

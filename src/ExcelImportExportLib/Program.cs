@@ -45,6 +45,13 @@ namespace ExcelImportExport
 			string param5 = string.Empty;  //newline replacement character
 			bool quietMode = false;
 
+			if ( args.Length < 3 )
+			{
+				Log.Error( "Too few arguments: " + args.Length + "\n" );
+				MessageBox.Show( "Error! Problem with call to ImportExportExcel.  Please report this issue to support@vendor.example." );
+				return;
+			}
+
 			exportType = Utilities.RemoveQuotes( args[ 0 ] );
 			if ( !exportType.Equals( "ImportExport" ) && !exportType.Equals( "ReportRackLoadout" ) )
 			{
