@@ -41,8 +41,8 @@ namespace ExcelImportExport
 			string exportType = "";
 			string inFile = "";
 			string outFile = "";
-			string param4 = string.Empty;  //table name
-			string param5 = string.Empty;  //newline replacement character
+			string columnList = string.Empty;
+			string sqlFilterSort = string.Empty;
 			bool quietMode = false;
 
 			if ( args.Length < 3 )
@@ -63,16 +63,16 @@ namespace ExcelImportExport
 			inFile = Utilities.RemoveQuotes( args[ 1 ] );
 			outFile = Utilities.RemoveQuotes( args[ 2 ] );
 			if ( args.Length > 3 )
-				param4 = Utilities.RemoveQuotes( args[ 3 ] );
-			if ( param4.Equals( "-quiet" ) )
+				columnList = Utilities.RemoveQuotes( args[ 3 ] );
+			if ( columnList.Equals( "-quiet" ) )
 			{
-				param4 = "";
+				columnList = "";
 				quietMode = true;
 			}
 
 			if ( args.Length > 4 )
 			{
-				param5 = Utilities.RemoveQuotes( args[ 4 ] );
+				sqlFilterSort = Utilities.RemoveQuotes( args[ 4 ] );
 			}
 
 			if ( !File.Exists( inFile ) )
@@ -97,7 +97,7 @@ namespace ExcelImportExport
 				}
 				else if ( Utilities.isSCX( inFile ) && Utilities.isXLS( outFile ) )
 				{
-					xlManager.ConvertScriptToExcel( inFile, outFile, param4, param5 );
+					xlManager.ConvertScriptToExcel( inFile, outFile, columnList, sqlFilterSort );
 
 					if ( !quietMode )
 					{
@@ -133,7 +133,7 @@ namespace ExcelImportExport
 			}
 			else if ( exportType.Equals( "ReportRackLoadout" ) )
 			{
-				xlManager.WriteRackLoadout( inFile, outFile, param4, param5 );
+				xlManager.WriteRackLoadout( inFile, outFile, columnList, sqlFilterSort );
 
 				if ( !quietMode )
 				{
