@@ -1162,7 +1162,7 @@ namespace ExcelImportExport
                             int pct = 0;
                             if (camQty > 0)
                             {
-                                pct = (int)((double)totalQty / (double)camQty * 100.0d);
+                                pct = (int)((double)totalQty / camQty * 100.0d);
                             }
                             newRow[nameSwapHash["CUSTOM3"].colIndex] = String.Format("Total Qty ({0}%)", pct);
                             grid.Rows[newRow.Index].Cells[nameSwapHash["CUSTOM3"].colIndex].Appearance.BackColor = Utilities.makeRG(pct / 100.0d);
@@ -1210,10 +1210,6 @@ namespace ExcelImportExport
                         else
                         {
                             newRow[col] = reader[colNames[col]];
-                        }
-                        if (lcName.CompareTo("custom1") == 0)
-                        {
-                            string temp = newRow[col].ToString();
                         }
                         if (lcName.CompareTo("qty") == 0)
                         {
@@ -1265,7 +1261,6 @@ namespace ExcelImportExport
         private string MStoHMS(int totalMS)
         {
             int hr, min, sec, ms;
-            string temp = "";
 
             if (totalMS < 0)
                 totalMS = 0;
@@ -1277,8 +1272,7 @@ namespace ExcelImportExport
             sec = (int)(totalMS / 1000.0);
             totalMS -= (sec * 1000);
             ms = totalMS;
-            temp = String.Format("{0,2:00}:{1,2:00}:{2,2:00}.{3,3:000}", hr, min, sec, ms); //cleaner string conversion...
-            return temp;
+            return String.Format("{0,2:00}:{1,2:00}:{2,2:00}.{3,3:000}", hr, min, sec, ms); //cleaner string conversion...
         }
     }
 }
